@@ -3,6 +3,7 @@ using Xunit;
 
 namespace FlipClock.Tests;
 
+// Async for the reason given in SingleInstanceTests.
 public class ProgramTests
 {
     private static Process Launch(params string[] args)
@@ -15,8 +16,8 @@ public class ProgramTests
         return Process.Start(start)!;
     }
 
-    private static string? Line(Process process) =>
-        process.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(60)).GetAwaiter().GetResult();
+    private static Task<string?> Line(Process process) =>
+        process.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(60));
 
     private static void End(Process? process)
     {
@@ -26,22 +27,22 @@ public class ProgramTests
     }
 
     [Fact]
-    public void SecondLaunchHandsItsArgumentsToTheFirstAndTheNextLaunchAfterItIsFirst()
+    public async Task SecondLaunchHandsItsArgumentsToTheFirstAndTheNextLaunchAfterItIsFirst()
     {
         Process? first = null, second = null, third = null;
         try
         {
             first = Launch();
-            Assert.StartsWith("FlipClock is running", Line(first));
+            Assert.StartsWith("FlipClock is running", await Line(first));
             second = Launch("one", "two");
             Assert.True(second.WaitForExit(30000));
             Assert.Equal(0, second.ExitCode);
-            Assert.Equal("Arguments: one two", Line(first));
+            Assert.Equal("Arguments: one two", await Line(first));
             first.StandardInput.WriteLine();
             Assert.True(first.WaitForExit(30000));
             Assert.Equal(0, first.ExitCode);
             third = Launch();
-            Assert.StartsWith("FlipClock is running", Line(third));
+            Assert.StartsWith("FlipClock is running", await Line(third));
         }
         finally
         {
