@@ -84,11 +84,11 @@ internal sealed class SingleInstance : IDisposable
                     read.CancelAfter(TimeSpan.FromSeconds(2));
                     var buffer = new byte[MaxMessage];
                     var total = 0;
-                    int read1;
+                    int bytesRead;
                     while (total < buffer.Length &&
-                           (read1 = await server.ReadAsync(buffer.AsMemory(total), read.Token)) > 0)
+                           (bytesRead = await server.ReadAsync(buffer.AsMemory(total), read.Token)) > 0)
                     {
-                        total += read1;
+                        total += bytesRead;
                     }
                     var text = Encoding.UTF8.GetString(buffer, 0, total);
                     // Empty text gives an empty array, not one empty string.
